@@ -120,7 +120,7 @@ namespace plugins
 
             CPFCNPJ = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
 
-            nomeArquivo = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + FunGenericas.retornaNumeroNfse(envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial);
+            nomeArquivo = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + retornaNumeroNfse(envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial);
 
             dir = "lotes\\" + CPFCNPJ;
             if (!Directory.Exists(dir))
