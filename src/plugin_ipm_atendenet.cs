@@ -1000,7 +1000,7 @@ namespace plugins
                     }
                     catch
                     {
-                        str = "<ConsultarNfseFaixaResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>99</Codigo><Mensagem>Arquivo " + nomeArquivo +
+                        retornoXML = "<ConsultarNfseFaixaResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>99</Codigo><Mensagem>Arquivo " + nomeArquivo +
                         " não encontrado na pasta lotes!</Mensagem><Correcao></Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
                     }
 
