@@ -44,6 +44,15 @@ namespace plugins
             return sslPolicyErrors == SslPolicyErrors.None;
         }
 
+        public void BeltaroEnviarLoteRps(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            Log.WriteLine("plugin_ipm_atendenet BeltaroEnviarLoteRps " + VERSAO);
+            string cnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
+            string xmlEnvio = ConverteEnviarLoteRpsEnvio(envio);
+            string respostaipm_atendenet = Transmite(url, certificado, "EnviarLoteRps", cnpj, BuscaChaveConfigurador(cnpj), xmlEnvio, cnpj);
+            resposta = converteEnviarLoteNfseResposta(respostaipm_atendenet, envio, xmlEnvio);
+        }
+
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
             Log.WriteLine("plugin_ipm_atendenet BeltaroEnviarLoteRpsSincrono " + VERSAO);

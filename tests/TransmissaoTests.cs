@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using ipm_atendenet;
+using nfsecomum;
+using nfsetipos;
+using plugins;
+using Xunit;
+
+// The plug-in joined as the host joins it, against the IPM stand-in started on a free port.
+public class TransmissaoTests : IDisposable
+{
+    readonly IPluginSolucao plugin = new plugin_ipm_atendenet();
+    readonly ServidorIpm servidor;
+    readonly string url;
+
+    public TransmissaoTests()
+    {
+        TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        servidor = new ServidorIpm(porta, "senha-ipm");
+        servidor.Inicia();
+        url = "http://127.0.0.1:" + porta + "/";
+    }
+
+    public void Dispose() => servidor.Para();
+
+    string Envia(string destino = null)
+    {
+        string resposta = "";
+        plugin.BeltaroEnviarLoteRps(Pasta.Carrega<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), destino ?? url, null, ref resposta);
+        return resposta;
+    }
+
+    [Fact]
+    public void Envio_devolve_o_protocolo_e_grava_a_pasta_lotes()
+    {
+        Pasta.Prepara();
+        string resposta = Envia();
+        Assert.Contains("<NumeroLote>15</NumeroLote><DataRecebimento>" + DateTime.Now.ToString("yyyy-MM-dd"), resposta);
+        Assert.Contains("<Protocolo>11222333000181.A.101</Protocolo>", resposta);
+        foreach (string arquivo in new[] { ".A.101", ".1", ".1.Cancel" })
+            Assert.True(File.Exists("lotes\\" + Pasta.Cnpj + "\\" + Pasta.Cnpj + arquivo), arquivo);
+    }
+
+    [Fact]
+    public void Envio_no_layout_Cascavel()
+    {
+        Pasta.Prepara("<LayoutCascavel>sim</LayoutCascavel>");
+        Assert.Contains("<Protocolo>11222333000181.A.101</Protocolo>", Envia());
+    }
+
+    [Fact]
+    public void Envio_recusado_pelo_IPM()
+    {
+        Pasta.Prepara("<chave>outra</chave>");
+        Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>00002</Codigo><Mensagem>Login ou senha inválidos para o prestador 11222333000181</Mensagem>", Envia());
+        Assert.False(File.Exists("lotes\\" + Pasta.Cnpj + "\\" + Pasta.Cnpj + ".A.101"));
+    }
+
+    [Fact]
+    public void Envio_sem_resposta_do_IPM()
+    {
+        Pasta.Prepara();
+        servidor.Para();
+        Assert.Contains("<Codigo>E99</Codigo>", Envia());
+    }
+}
