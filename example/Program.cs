@@ -21,6 +21,10 @@ string raiz = pedido.DocumentElement.Name, url = args[1];
 switch (raiz)
 {
     case "BeltaroEnviarLoteRpsEnvio": plugin.BeltaroEnviarLoteRps(Le<BeltaroEnviarLoteRpsEnvio>(), url, null, ref resposta); break;
+    case "BeltaroEnviarLoteRpsSincrono": plugin.BeltaroEnviarLoteRpsSincrono(Le<BeltaroEnviarLoteRpsEnvio>(), url, null, 3, 1000, ref resposta); break;
+    case "BeltaroConsultarLoteRpsEnvio": plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(), url, null, ref resposta); break;
+    case "BeltaroConsultarNfseRpsEnvio": plugin.BeltaroConsultarNfseRps(Le<BeltaroConsultarNfseRpsEnvio>(), url, null, ref resposta); break;
+    case "BeltaroConsultarNfseEnvio": plugin.BeltaroConsultarNfse(Le<BeltaroConsultarNfseEnvio>(), url, null, ref resposta); break;
     default: Console.Error.WriteLine("Pedido desconhecido: " + raiz); return 1;
 }
 Console.WriteLine(resposta);

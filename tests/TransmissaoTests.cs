@@ -68,4 +68,53 @@ public class TransmissaoTests : IDisposable
         servidor.Para();
         Assert.Contains("<Codigo>E99</Codigo>", Envia());
     }
+
+    [Fact]
+    public void Consulta_de_lote_pelo_protocolo()
+    {
+        Pasta.Prepara();
+        Envia();
+        string resposta = "";
+        plugin.BeltaroConsultarLoteRps(Pasta.Carrega<BeltaroConsultarLoteRpsEnvio>("consultar_lote.xml"), url, null, ref resposta);
+        Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>1</Numero>", resposta);
+    }
+
+    [Fact]
+    public void Consulta_de_nfse_pelo_rps()
+    {
+        Pasta.Prepara();
+        Envia();
+        string resposta = "";
+        plugin.BeltaroConsultarNfseRps(Pasta.Carrega<BeltaroConsultarNfseRpsEnvio>("consultar_rps.xml"), url, null, ref resposta);
+        Assert.Contains("<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse><Numero>1</Numero>", resposta);
+    }
+
+    [Fact]
+    public void Consulta_de_nfse_pelo_numero()
+    {
+        Pasta.Prepara();
+        Envia();
+        string resposta = "";
+        plugin.BeltaroConsultarNfse(Pasta.Carrega<BeltaroConsultarNfseEnvio>("consultar_nfse.xml"), url, null, ref resposta);
+        Assert.Contains("<ListaNfse><CompNfse><Nfse><InfNfse><Numero>1</Numero>", resposta);
+        Assert.Contains("<IdentificacaoRps><Numero>101</Numero><Serie>A</Serie>", resposta);
+    }
+
+    [Fact]
+    public void Consulta_de_nota_nunca_enviada()
+    {
+        Pasta.Prepara();
+        string resposta = "";
+        plugin.BeltaroConsultarLoteRps(Pasta.Carrega<BeltaroConsultarLoteRpsEnvio>("consultar_lote.xml"), url, null, ref resposta);
+        Assert.Contains("<Mensagem>Arquivo 11222333000181.A.101 não encontrado na pasta lotes!</Mensagem>", resposta);
+    }
+
+    [Fact]
+    public void Envio_sincrono_nao_implementado()
+    {
+        Pasta.Prepara();
+        string resposta = "";
+        plugin.BeltaroEnviarLoteRpsSincrono(Pasta.Carrega<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), url, null, 3, 1000, ref resposta);
+        Assert.Contains("Operação EnviarLoteRpsSincrono não implementada", resposta);
+    }
 }
