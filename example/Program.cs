@@ -25,6 +25,7 @@ switch (raiz)
     case "BeltaroConsultarLoteRpsEnvio": plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(), url, null, ref resposta); break;
     case "BeltaroConsultarNfseRpsEnvio": plugin.BeltaroConsultarNfseRps(Le<BeltaroConsultarNfseRpsEnvio>(), url, null, ref resposta); break;
     case "BeltaroConsultarNfseEnvio": plugin.BeltaroConsultarNfse(Le<BeltaroConsultarNfseEnvio>(), url, null, ref resposta); break;
+    case "BeltaroCancelarNfseEnvio": plugin.BeltaroCancelarNfse(Le<BeltaroCancelarNfseEnvio>(), url, null, ref resposta); break;
     default: Console.Error.WriteLine("Pedido desconhecido: " + raiz); return 1;
 }
 Console.WriteLine(resposta);

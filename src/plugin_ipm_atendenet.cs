@@ -162,6 +162,45 @@ namespace plugins
             if (gsNumeroNota != "")
                 GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
         }
+
+        public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            string xmlCancelamento = "";
+            string CPFCNPJ = "", numeroNfse = "";
+            string nomeArquivo, dir = "";
+
+            Log.WriteLine("plugin_ipm_atendenet BeltaroCancelarNfse " + VERSAO);
+
+            CPFCNPJ = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
+            numeroNfse = retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+            nomeArquivo = CPFCNPJ + "." + numeroNfse + ".Cancel";
+
+            dir = "lotes\\" + CPFCNPJ;
+            if (!Directory.Exists(dir))
+                dir = "lotes";
+
+            Log.WriteLine("Chave = " + nomeArquivo);
+            Log.WriteLine("Diretorio = " + dir);
+            Log.WriteLine("Diretorio Completo = " + dir + "\\" + nomeArquivo);
+
+            try
+            {
+                StreamReader SR = new StreamReader(dir + "\\" + nomeArquivo);
+                xmlCancelamento = SR.ReadToEnd();
+                SR.Close();
+            }
+            catch
+            {
+                resposta = "<CancelarNfseResposta " + NAMESPACE + "><ListaMensagemRetorno><MensagemRetorno><Codigo>99</Codigo><Mensagem>Arquivo " +
+                nomeArquivo + " não encontrado na pasta lotes!</Mensagem><Correcao>Verificar mensagem retornada</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+                return;
+            }
+
+            //o pedido de cancelamento do IPM e a nota enviada com o numero e a situacao C no inicio do bloco nf
+            xmlCancelamento = xmlCancelamento.Replace("<nf>\r", "<nf>\r  <numero>" + numeroNfse + "</numero>\r  <situacao>C</situacao>\r");
+            string respostaipm_atendenet = Transmite(url, certificado, "CancelarNfse", CPFCNPJ, BuscaChaveConfigurador(CPFCNPJ), xmlCancelamento, CPFCNPJ);
+            resposta = ConverteCancelarNfseRespostaOrig(respostaipm_atendenet, envio);
+        }
         #endregion
         #region Métodos auxiliares
         public static string substituiPontoPorVirgula(string valor)

@@ -117,4 +117,29 @@ public class TransmissaoTests : IDisposable
         plugin.BeltaroEnviarLoteRpsSincrono(Pasta.Carrega<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), url, null, 3, 1000, ref resposta);
         Assert.Contains("Operação EnviarLoteRpsSincrono não implementada", resposta);
     }
+
+    string Cancela()
+    {
+        string resposta = "";
+        plugin.BeltaroCancelarNfse(Pasta.Carrega<BeltaroCancelarNfseEnvio>("cancelar.xml"), url, null, ref resposta);
+        return resposta;
+    }
+
+    [Fact]
+    public void Cancelamento_da_nota_enviada()
+    {
+        Pasta.Prepara();
+        Envia();
+        Assert.Contains("<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>1</Numero>" +
+            "<CpfCnpj><Cnpj>11222333000181</Cnpj></CpfCnpj><InscricaoMunicipal>45871</InscricaoMunicipal><CodigoMunicipio>4104204</CodigoMunicipio>", Cancela());
+        Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>00006</Codigo><Mensagem>NFS-e 1 já cancelada</Mensagem>", Cancela());
+    }
+
+    [Fact]
+    public void Cancelamento_de_nota_nunca_enviada()
+    {
+        Pasta.Prepara();
+        Assert.Contains("<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>99</Codigo>" +
+            "<Mensagem>Arquivo 11222333000181.1.Cancel não encontrado na pasta lotes!</Mensagem>", Cancela());
+    }
 }

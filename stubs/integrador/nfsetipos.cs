@@ -201,6 +201,7 @@ namespace nfsetipos
 
     public class tcIdentificacaoNfse
     {
+        public string Numero;
         public tcCpfCnpj CpfCnpj;
         public string InscricaoMunicipal;
         public int CodigoMunicipio;

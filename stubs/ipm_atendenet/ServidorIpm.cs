@@ -1,6 +1,6 @@
 // Stand-in for IPM's Atende.Net NFS-e service: it takes the multipart POST that the plug-in sends (fields login, senha,
 // cidade and the file f1, or Basic Authorization and the file filename), checks the prestador's login and password,
-// issues each prestador's notes in sequence and keeps them in memory.
+// issues each prestador's notes in sequence, cancels them (an nf with situacao C) and keeps them in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,8 @@ namespace ipm_atendenet
         private readonly HttpListener listener = new HttpListener();
         private readonly string senha;
         private readonly Dictionary<string, int> ultimaNota = new Dictionary<string, int>();
+        // "<cpfcnpj>.<numero>" of each note issued: true once cancelled.
+        private readonly Dictionary<string, bool> canceladas = new Dictionary<string, bool>();
 
         public ServidorIpm(int porta, string senha)
         {
@@ -95,6 +97,8 @@ namespace ipm_atendenet
             if (login != cpfcnpj || senhaRecebida != senha)
                 return Erro("00002", "Login ou senha inválidos para o prestador " + cpfcnpj);
 
+            if (Valor(doc, "nf/situacao") == "C")
+                return Cancela(doc, cpfcnpj);
             foreach (string tag in new[] { "prestador/cidade", "nf/valor_total", "itens/lista" })
             {
                 if (Valor(doc, tag) == null)
@@ -107,11 +111,25 @@ namespace ipm_atendenet
         {
             ultimaNota.TryGetValue(cpfcnpj, out int numero);
             ultimaNota[cpfcnpj] = ++numero;
+            canceladas[cpfcnpj + "." + numero] = false;
             DateTime agora = DateTime.Now;
             return "<retorno><mensagem><codigo>00001 - Sucesso</codigo></mensagem><numero_nfse>" + numero + "</numero_nfse><serie_nfse>" +
                 (Valor(doc, "nf/serie_nfse") ?? "1") + "</serie_nfse><data_nfse>" + agora.ToString("dd/MM/yyyy") + "</data_nfse><hora_nfse>" +
                 agora.ToString("HH:mm:ss") + "</hora_nfse><cod_verificador_autenticidade>" + Guid.NewGuid().ToString("N").Substring(0, 16).ToUpper() +
                 "</cod_verificador_autenticidade></retorno>";
+        }
+
+        private string Cancela(XmlDocument doc, string cpfcnpj)
+        {
+            string numero = Valor(doc, "nf/numero");
+            if (numero == null)
+                return TagAusente("nf/numero");
+            if (!canceladas.TryGetValue(cpfcnpj + "." + numero, out bool cancelada))
+                return Erro("00005", "NFS-e " + numero + " não encontrada para o prestador " + cpfcnpj);
+            if (cancelada)
+                return Erro("00006", "NFS-e " + numero + " já cancelada");
+            canceladas[cpfcnpj + "." + numero] = true;
+            return "<retorno><mensagem><codigo>00001 - Sucesso</codigo></mensagem><numero_nfse>" + numero + "</numero_nfse></retorno>";
         }
 
         // The fields of a multipart/form-data body; its lines may end in CRLF or in LF alone.
