@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -163,7 +164,7 @@ namespace ipm_atendenet
 
         private static string Erro(string codigo, string texto)
         {
-            return "<retorno><mensagem><codigo>" + codigo + " - " + texto + "</codigo></mensagem></retorno>";
+            return "<retorno><mensagem><codigo>" + codigo + " - " + SecurityElement.Escape(texto) + "</codigo></mensagem></retorno>";
         }
     }
 }
