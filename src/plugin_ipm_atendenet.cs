@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Net;
 using System.Collections;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
@@ -66,6 +67,7 @@ namespace plugins
             bool bErro;
 
             Log.WriteLine("plugin_ipm_atendenet BeltaroConsultarLoteRps " + VERSAO);
+            gsNumeroNota = "";
 
             respostaipm_atendenet = retornaCompNfse(envio.ConsultarLoteRpsEnvio.Protocolo, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, out cpfCnpjTomador, out codVer, out bErro);
             if (bErro)
@@ -84,6 +86,7 @@ namespace plugins
             string nomeArquivo, dir = "";
 
             Log.WriteLine("plugin_ipm_atendenet BeltaroConsultarNfseRps " + VERSAO);
+            gsNumeroNota = "";
             CPFCNPJ = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
 
             nomeArquivo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie.Trim() + "." +
@@ -126,6 +129,7 @@ namespace plugins
             string nomeArquivo, dir = "";
 
             Log.WriteLine("plugin_ipm_atendenet BeltaroConsultarNfse " + VERSAO);
+            gsNumeroNota = "";
 
             CPFCNPJ = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
 
@@ -340,11 +344,11 @@ namespace plugins
 
             if (enviaTagRps.ToLower().Equals("nao")) //NAO TEM TAG RPS
             {
-                stringXML = stringXML + "<observacao>" + envio.ComplementoRps[0].Observacao + "</observacao>\r" + " </nf>\r <prestador>\r  <cpfcnpj>" + envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "</cpfcnpj>\r  <cidade>" + Convert.ToUInt32(Municipio.Pesquisa(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)) + "</cidade>\r </prestador>\r";
+                stringXML = stringXML + "<observacao>" + SecurityElement.Escape(envio.ComplementoRps[0].Observacao) + "</observacao>\r" + " </nf>\r <prestador>\r  <cpfcnpj>" + envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "</cpfcnpj>\r  <cidade>" + Convert.ToUInt32(Municipio.Pesquisa(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)) + "</cidade>\r </prestador>\r";
             }
             else
             {
-                stringXML = stringXML + "<observacao>" + envio.ComplementoRps[0].Observacao + "</observacao>\r" + " </nf>\r <prestador>\r  <cpfcnpj>" + envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "</cpfcnpj>\r  <cidade>" + Convert.ToUInt32(Municipio.Pesquisa(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)) + "</cidade>\r </prestador>\r";
+                stringXML = stringXML + "<observacao>" + SecurityElement.Escape(envio.ComplementoRps[0].Observacao) + "</observacao>\r" + " </nf>\r <prestador>\r  <cpfcnpj>" + envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "</cpfcnpj>\r  <cidade>" + Convert.ToUInt32(Municipio.Pesquisa(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)) + "</cidade>\r </prestador>\r";
             }
 
             bool ExterioBool = false;
@@ -363,9 +367,10 @@ namespace plugins
                     stringXML += "  <endereco_informado>N</endereco_informado>\r";
                 }
 
-                codMunTomador = tcTomador.Endereco.CodigoMunicipio;
+                if (tcTomador.Endereco != null)
+                    codMunTomador = tcTomador.Endereco.CodigoMunicipio;
 
-                if (tcTomador.Endereco.Uf.Equals("EX")) ExterioBool = true;
+                if (tcTomador.Endereco != null && "EX".Equals(tcTomador.Endereco.Uf)) ExterioBool = true;
 
                 if (!ExterioBool)
                 {
@@ -379,6 +384,7 @@ namespace plugins
                     stringXML += "  <tipo>E</tipo>\r";
                 }
 
+                string logradouro = "";
                 string logradouroNumero = "";
                 string logradouroComplemento = "";
                 string bairro = "";
@@ -389,12 +395,14 @@ namespace plugins
                 string identificador = "";
                 if (tcTomador.Endereco != null)
                 {
+                    if (tcTomador.Endereco.Endereco != null)
+                        logradouro = SecurityElement.Escape(tcTomador.Endereco.Endereco);
                     if (tcTomador.Endereco.Numero != null)
                         logradouroNumero = tcTomador.Endereco.Numero;
                     if (tcTomador.Endereco.Complemento != null)
-                        logradouroComplemento = tcTomador.Endereco.Complemento;
+                        logradouroComplemento = SecurityElement.Escape(tcTomador.Endereco.Complemento);
                     if (tcTomador.Endereco.Bairro != null)
-                        bairro = tcTomador.Endereco.Bairro;
+                        bairro = SecurityElement.Escape(tcTomador.Endereco.Bairro);
                     if (tcTomador.Endereco.Uf != null)
                         uf = tcTomador.Endereco.Uf;
                     if (tcTomador.Endereco.Cep != null)
@@ -420,7 +428,7 @@ namespace plugins
                     inscricaoEstadual = envio.ComplementoRps[0].InscricaoEstadualTomador;
 
                 if (tcTomador.RazaoSocial != null)
-                    razaoSocial = tcTomador.RazaoSocial;
+                    razaoSocial = SecurityElement.Escape(tcTomador.RazaoSocial);
 
                 if (tcTomador.IdentificacaoTomador.CpfCnpj.Item != null)
                     identificador = tcTomador.IdentificacaoTomador.CpfCnpj.Item;
@@ -428,8 +436,8 @@ namespace plugins
                 if (!ExterioBool)
                 {
                     stringXML = stringXML + "  <cpfcnpj>" + identificador + "</cpfcnpj>\r  <ie>" + inscricaoEstadual + "</ie>\r  <nome_razao_social>" + razaoSocial +
-                    "</nome_razao_social>\r  <logradouro>" + tcTomador.Endereco.Endereco + "</logradouro>\r  <email>" + tomador_email + "</email>\r  <numero_residencia>" + logradouroNumero +
-                    "</numero_residencia>\r  <complemento>" + logradouroComplemento + "</complemento>\r  <bairro>" + bairro + "</bairro>\r  <cidade>" + Convert.ToUInt32(Municipio.Pesquisa(tcTomador.Endereco.CodigoMunicipio))
+                    "</nome_razao_social>\r  <logradouro>" + logradouro + "</logradouro>\r  <email>" + tomador_email + "</email>\r  <numero_residencia>" + logradouroNumero +
+                    "</numero_residencia>\r  <complemento>" + logradouroComplemento + "</complemento>\r  <bairro>" + bairro + "</bairro>\r  <cidade>" + Convert.ToUInt32(Municipio.Pesquisa(codMunTomador))
                     + "</cidade>\r  <cep>" + cep + "</cep>\r  <ddd_fone_comercial>" + tomador_tel1 + "</ddd_fone_comercial>\r  <fone_comercial>" + tomador_tel2 +
                     "</fone_comercial>\r </tomador>\r";
                 }
@@ -444,13 +452,13 @@ namespace plugins
                         {
                             if (envio.ComplementoRps[x].NomeMunicipioTomador != null && !envio.ComplementoRps[x].NomeMunicipioTomador.Equals(""))
                             {
-                                cidadeExterior = envio.ComplementoRps[x].NomeMunicipioTomador.Trim();
+                                cidadeExterior = SecurityElement.Escape(envio.ComplementoRps[x].NomeMunicipioTomador.Trim());
                             }
                         }
                     }
                     stringXML = stringXML + "  <identificador>" + identificador + "</identificador>\r  <nome_razao_social>" + razaoSocial +
                     "</nome_razao_social>\r  <cidade>" + cidadeExterior + "</cidade>\r  <estado>EX</estado>\r  <pais>" +
-                    removerAcentos(Paises.PesquisaPaises(pais, tcTomador.Endereco.CodigoPais.ToString())) + "</pais>\r  <cpfcnpj>" + identificador + "</cpfcnpj>\r  <ie>" + inscricaoEstadual + "</ie>\r  <logradouro>" + tcTomador.Endereco.Endereco + "</logradouro>\r  <email>" + tcTomador.Contato.Email + "</email>\r  <numero_residencia>" + logradouroNumero +
+                    removerAcentos(Paises.PesquisaPaises(pais, tcTomador.Endereco.CodigoPais.ToString())) + "</pais>\r  <cpfcnpj>" + identificador + "</cpfcnpj>\r  <ie>" + inscricaoEstadual + "</ie>\r  <logradouro>" + logradouro + "</logradouro>\r  <email>" + tomador_email + "</email>\r  <numero_residencia>" + logradouroNumero +
                     "</numero_residencia>\r  <complemento>" + logradouroComplemento + "</complemento>\r  <ponto_referencia/>\r  <bairro>" + bairro + "</bairro>\r  <cep>" + cep
                     + "</cep>\r  <ddd_fone_comercial>" + tomador_tel1 + "</ddd_fone_comercial>\r  <fone_comercial>" + tomador_tel2 +
                     "</fone_comercial>\r  <ddd_fone_residencial/>\r  <fone_residencial/>\r  <ddd_fax/>\r  <fone_fax/>\r </tomador>\r";
@@ -548,7 +556,7 @@ namespace plugins
 
 
                 itemListaServicos = envio.ComplementoServicos[i].Servico.ItemListaServico;
-                descritivoItemListaServicos = envio.ComplementoServicos[i].Servico.Discriminacao + "; " + envio.ComplementoServicos[i].Quantidade + "; " + envio.ComplementoServicos[i].Servico.Valores.ValorServicos;
+                descritivoItemListaServicos = SecurityElement.Escape(envio.ComplementoServicos[i].Servico.Discriminacao) + "; " + envio.ComplementoServicos[i].Quantidade + "; " + envio.ComplementoServicos[i].Servico.Valores.ValorServicos;
                 try
                 {
 
@@ -593,13 +601,13 @@ namespace plugins
 
                 if (enviaLayoutCascavel.Equals("sim"))
                 {
-                    stringXML = stringXML + "   <descritivo>" + envio.ComplementoServicos[i].Servico.Discriminacao +
+                    stringXML = stringXML + "   <descritivo>" + SecurityElement.Escape(envio.ComplementoServicos[i].Servico.Discriminacao) +
                         "</descritivo>\r   <aliquota_item_lista_servico>" +
                         envio.ComplementoServicos[i].Servico.Valores.Aliquota.ToString().Replace(".", ",") + "</aliquota_item_lista_servico>\r";
                 }
                 else
                 {
-                    stringXML = stringXML + "   <descritivo>" + envio.ComplementoServicos[i].Servico.Discriminacao +
+                    stringXML = stringXML + "   <descritivo>" + SecurityElement.Escape(envio.ComplementoServicos[i].Servico.Discriminacao) +
                         "</descritivo>\r   <aliquota_item_lista_servico>" +
                         substituiPontoPorVirgula(envio.ComplementoServicos[i].Servico.Valores.Aliquota.ToString()) +
                         "</aliquota_item_lista_servico>\r";

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Xml;
 using nfsetipos;
 using plugins;
 using Xunit;
@@ -21,7 +22,13 @@ public class ConversaoTests
     public void EnviarLoteRps_tomador_no_Brasil()
     {
         Pasta.Prepara();
-        string xml = plugin.ConverteEnviarLoteRpsEnvio(Envio());
+        BeltaroEnviarLoteRpsEnvio envio = Envio();
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.RazaoSocial = "Silva & Filhos <ME>";
+        envio.ComplementoServicos[0].Servico.Discriminacao = "Suporte & manutenção";
+        string xml = plugin.ConverteEnviarLoteRpsEnvio(envio);
+        new XmlDocument().LoadXml(xml);
+        Assert.Contains("<nome_razao_social>Silva &amp; Filhos &lt;ME&gt;</nome_razao_social>", xml);
+        Assert.Contains("<descritivo>Suporte &amp; manutenção</descritivo>", xml);
         Assert.Contains("<nro_recibo_provisorio>101</nro_recibo_provisorio>\r  <serie_recibo_provisorio>A</serie_recibo_provisorio>\r  <data_emissao_recibo_provisorio>13/12/2026", xml);
         Assert.Contains("<valor_total>1400,00</valor_total>", xml);
         Assert.Contains(" <prestador>\r  <cpfcnpj>11222333000181</cpfcnpj>\r  <cidade>7481</cidade>", xml);
@@ -48,9 +55,24 @@ public class ConversaoTests
         endereco.Uf = "EX";
         endereco.CodigoPais = "0639";
         envio.ComplementoRps[0].NomeMunicipioTomador = " Córdoba ";
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Contato = null;
         string xml = plugin.ConverteEnviarLoteRpsEnvio(envio);
         Assert.Contains("<tipo>E</tipo>", xml);
+        Assert.Contains("<email></email>", xml);
         Assert.Contains("<cidade>Córdoba</cidade>\r  <estado>EX</estado>\r  <pais>ARGENTINA</pais>", xml);
+    }
+
+    [Fact]
+    public void EnviarLoteRps_tomador_sem_uf_ou_sem_endereco()
+    {
+        Pasta.Prepara();
+        BeltaroEnviarLoteRpsEnvio envio = Envio();
+        tcDadosTomador tomador = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador;
+        tomador.Endereco.Uf = null;
+        Assert.Contains("<tipo>J</tipo>", plugin.ConverteEnviarLoteRpsEnvio(envio));
+        tomador.Endereco = null;
+        Assert.Contains("<tipo>J</tipo>\r  <cpfcnpj>44555666000104</cpfcnpj>\r  <ie></ie>\r  <nome_razao_social>Comércio Exemplo Ltda</nome_razao_social>\r  <logradouro></logradouro>",
+            plugin.ConverteEnviarLoteRpsEnvio(envio));
     }
 
     [Theory]

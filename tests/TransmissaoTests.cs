@@ -85,8 +85,13 @@ public class TransmissaoTests : IDisposable
         Pasta.Prepara();
         Envia();
         string resposta = "";
-        plugin.BeltaroConsultarNfseRps(Pasta.Carrega<BeltaroConsultarNfseRpsEnvio>("consultar_rps.xml"), url, null, ref resposta);
+        BeltaroConsultarNfseRpsEnvio consulta = Pasta.Carrega<BeltaroConsultarNfseRpsEnvio>("consultar_rps.xml");
+        plugin.BeltaroConsultarNfseRps(consulta, url, null, ref resposta);
         Assert.Contains("<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse><Numero>1</Numero>", resposta);
+        // a later consult of an RPS never sent leaves the host's copy of note 1 as it was
+        consulta.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "999";
+        plugin.BeltaroConsultarNfseRps(consulta, url, null, ref resposta);
+        Assert.StartsWith("<CompNfse>", File.ReadAllText(Path.Combine("xmlprefeitura", Pasta.Cnpj + ".1.xml")));
     }
 
     [Fact]
