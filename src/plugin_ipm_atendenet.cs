@@ -646,7 +646,7 @@ namespace plugins
                     }
 
                 }
-                else// testa as situaçoes tributarias normais
+                else if (tcServico.Valores.ValorIss != 0)// testa as situaçoes tributarias normais
                 {
 
                     if (tomadorOrgaoPublicoMunicipal == "1" && codTributMunicipioSiturib == "sim") situacaoTrib = "1"; //Isenta 
@@ -902,7 +902,7 @@ namespace plugins
             catch
             {
                 Log.WriteLine("Nota com erro 2 : catch");
-                retornoXML = "<EnviarLoteRpsResposta " + NAMESPACE + "><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + respostaPref +
+                retornoXML = "<EnviarLoteRpsResposta " + NAMESPACE + "><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + SecurityElement.Escape(respostaPref) +
                         "</Mensagem><Correcao>Verificar mensagem de erro com prefeitura</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
             }
             return retornoXML;
