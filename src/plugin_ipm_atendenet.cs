@@ -283,14 +283,14 @@ namespace plugins
                 stringXML = stringXML + "<identificador>" + cpfcnpjPrestador + "_" + serie_recibo_provisorio + "_" + RPS + "</identificador>\r";
             }
 
-            string aliquotaServicoStr = "";
+            string valorTotalStr = "";
             if (enviaLayoutCascavel.Equals("sim"))
             {
-                aliquotaServicoStr = valorTotalNF.ToString().Replace(".", ",");
+                valorTotalStr = valorTotalNF.ToString().Replace(".", ",");
             }
             else
             {
-                aliquotaServicoStr = substituiPontoPorVirgula(valorTotalNF.ToString());
+                valorTotalStr = substituiPontoPorVirgula(valorTotalNF.ToString());
             }
 
             string enviaTagRps = FunGenericas.BuscaComplementosConfigurador(cpfcnpjPrestador, "enviaTagRps".ToLower());
@@ -316,7 +316,7 @@ namespace plugins
                 else
                     stringXML = stringXML + "  <data_fato_gerador>" + dataGeracaoRps + "</data_fato_gerador>\r";
 
-            stringXML = stringXML + "  <valor_total>" + aliquotaServicoStr + "</valor_total>\r";
+            stringXML = stringXML + "  <valor_total>" + valorTotalStr + "</valor_total>\r";
             if (enviaLayoutCascavel.Equals("sim"))
             {
                 stringXML = stringXML +
@@ -351,7 +351,7 @@ namespace plugins
                 stringXML = stringXML + "<observacao>" + SecurityElement.Escape(envio.ComplementoRps[0].Observacao) + "</observacao>\r" + " </nf>\r <prestador>\r  <cpfcnpj>" + envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "</cpfcnpj>\r  <cidade>" + Convert.ToUInt32(Municipio.Pesquisa(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)) + "</cidade>\r </prestador>\r";
             }
 
-            bool ExterioBool = false;
+            bool tomadorExterior = false;
             int codMunTomador = 0;
 
             if (_doc.Tomador != null)
@@ -370,9 +370,9 @@ namespace plugins
                 if (tcTomador.Endereco != null)
                     codMunTomador = tcTomador.Endereco.CodigoMunicipio;
 
-                if (tcTomador.Endereco != null && "EX".Equals(tcTomador.Endereco.Uf)) ExterioBool = true;
+                if (tcTomador.Endereco != null && "EX".Equals(tcTomador.Endereco.Uf)) tomadorExterior = true;
 
-                if (!ExterioBool)
+                if (!tomadorExterior)
                 {
                     if (tcTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj)
                         stringXML += "  <tipo>J</tipo>\r";
@@ -433,7 +433,7 @@ namespace plugins
                 if (tcTomador.IdentificacaoTomador.CpfCnpj.Item != null)
                     identificador = tcTomador.IdentificacaoTomador.CpfCnpj.Item;
 
-                if (!ExterioBool)
+                if (!tomadorExterior)
                 {
                     stringXML = stringXML + "  <cpfcnpj>" + identificador + "</cpfcnpj>\r  <ie>" + inscricaoEstadual + "</ie>\r  <nome_razao_social>" + razaoSocial +
                     "</nome_razao_social>\r  <logradouro>" + logradouro + "</logradouro>\r  <email>" + tomador_email + "</email>\r  <numero_residencia>" + logradouroNumero +
@@ -1275,31 +1275,31 @@ namespace plugins
                 oRequest.Method = "POST";
                 Stream stm = new MemoryStream(512000); // 512K max post data
                 StreamWriter stmw = new StreamWriter(stm, Encoding.Default);
-                string datastream = "----------------------------" + DateTime.Now.Ticks.ToString("x");
-                stmw.WriteLine("--" + datastream);
+                string delimitador = "----------------------------" + DateTime.Now.Ticks.ToString("x");
+                stmw.WriteLine("--" + delimitador);
                 stmw.WriteLine("Content-Disposition: form-data; name=\"login\"");
                 stmw.WriteLine();
                 stmw.WriteLine(CNPJPrestador);
 
-                stmw.WriteLine("--" + datastream);
+                stmw.WriteLine("--" + delimitador);
                 stmw.WriteLine("Content-Disposition: form-data; name=\"senha\"");
                 stmw.WriteLine();
                 stmw.WriteLine(SenhaCNPJ);
-                stmw.WriteLine("--" + datastream);
+                stmw.WriteLine("--" + delimitador);
                 stmw.WriteLine("Content-Disposition: form-data; name=\"cidade\"");
                 stmw.WriteLine();
                 stmw.WriteLine(cidadeIAP);
                 stmw.WriteLine();
-                stmw.WriteLine("--" + datastream);
+                stmw.WriteLine("--" + delimitador);
                 stmw.WriteLine("Content-Disposition: form-data; name=\"f1\"; filename=\"ipm.xml\"");
                 stmw.WriteLine();
                 stmw.WriteLine(xmlEnvio);
-                stmw.WriteLine("--" + datastream + "--");
+                stmw.WriteLine("--" + delimitador + "--");
                 stmw.Flush();
                 stm.Seek(0, SeekOrigin.Begin); //reset
                 byte[] temp = new byte[stm.Length];
                 stm.Read(temp, 0, (int)stm.Length);
-                oRequest.ContentType = "multipart/form-data; boundary=" + datastream;
+                oRequest.ContentType = "multipart/form-data; boundary=" + delimitador;
                 oRequest.ContentLength = stm.Length;
                 oRequest.Timeout = (300000);
                 Stream oPostStream = oRequest.GetRequestStream();
@@ -1348,7 +1348,7 @@ namespace plugins
             return chave_prestador;
         }
 
-        private string retornaMesagemRetorno(string resp, ref string situacao)
+        private string retornaMensagemRetorno(string resp, ref string situacao)
         {
             string retorno = "";
             XmlDocument doc = new XmlDocument();
