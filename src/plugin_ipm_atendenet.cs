@@ -715,7 +715,7 @@ namespace plugins
 
                 if (enviaLayoutCascavel.Equals("sim"))
                 {
-                    stringXML = stringXML + "   <valor_deducao>" + envio.ComplementoServicos[i].Servico.Valores.ValorDeducoes.ToString().ToString().Replace(".", ",") + "</valor_deducao>\r";
+                    stringXML = stringXML + "   <valor_deducao>" + envio.ComplementoServicos[i].Servico.Valores.ValorDeducoes.ToString().Replace(".", ",") + "</valor_deducao>\r";
                 }
                 else
                 {
@@ -1248,10 +1248,6 @@ namespace plugins
 
             try
             {
-                string paranaPar = "";
-                paranaPar = url;
-
-                
 #pragma warning disable SYSLIB0014
                 if (ipmAuthorization.Equals("sim") || enviaLayoutGuarapuava.Equals("sim"))
                 {
@@ -1264,7 +1260,7 @@ namespace plugins
                     ServicePointManager.Expect100Continue = false;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
-                HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(paranaPar);
+                HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(url);
 #pragma warning restore SYSLIB0014
                 if (ipmAuthorization.Equals("sim"))
                 {
@@ -1301,7 +1297,7 @@ namespace plugins
                 stm.Read(temp, 0, (int)stm.Length);
                 oRequest.ContentType = "multipart/form-data; boundary=" + delimitador;
                 oRequest.ContentLength = stm.Length;
-                oRequest.Timeout = (300000);
+                oRequest.Timeout = 300000;
                 Stream oPostStream = oRequest.GetRequestStream();
                 oPostStream.Write(temp, 0, temp.Length);
                 oPostStream.Close();
@@ -1462,7 +1458,7 @@ namespace plugins
                 }
             }
 
-            return numeroNotaPrefeitura.Equals("s") ? true : false;
+            return numeroNotaPrefeitura.Equals("s");
         }
 
         public static string retornaNumeroNfse(string numeroNfse)
