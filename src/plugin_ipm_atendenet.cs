@@ -368,9 +368,10 @@ namespace plugins
                 }
 
                 if (tcTomador.Endereco != null)
+                {
                     codMunTomador = tcTomador.Endereco.CodigoMunicipio;
-
-                if (tcTomador.Endereco != null && "EX".Equals(tcTomador.Endereco.Uf)) tomadorExterior = true;
+                    if ("EX".Equals(tcTomador.Endereco.Uf)) tomadorExterior = true;
+                }
 
                 if (!tomadorExterior)
                 {
